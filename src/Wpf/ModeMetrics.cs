@@ -135,7 +135,7 @@ namespace Mode.Metrics.Wpf
             {
                 // The retry runs once; if Application.Current is still null then, exception and
                 // exit capture stay off.
-                System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvoke(
+                Dispatcher.CurrentDispatcher.BeginInvoke(
                     DispatcherPriority.Loaded, (Action)(() => HookApp()));
             }
         }
@@ -264,7 +264,7 @@ namespace Mode.Metrics.Wpf
                 }
 
                 // a text box's own template parent is the editable control the user means
-                var target = box is TextBoxBase textBox && textBox.TemplatedParent is Control owner ? (DependencyObject)owner : box;
+                var target = box is TextBoxBase textBox && textBox.TemplatedParent is Control owner ? owner : box;
 
                 // An item generated inside another control's template is skipped.
                 var direct = box is ListBoxItem or TreeViewItem or DataGridRow or TabItem;
@@ -305,7 +305,7 @@ namespace Mode.Metrics.Wpf
         private static void Report(DependencyObject target, string pointer)
         {
             var window = Window.GetWindow(target)
-                         ?? System.Windows.Application.Current?.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive);
+                         ?? Application.Current?.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive);
             if (client == null || window == null) { return; }
 
             var info = Describe(target, window);
@@ -313,7 +313,7 @@ namespace Mode.Metrics.Wpf
 
             // A keyboard activation has no pointer position, so the centre of the element is used.
             var at = pointer == "keyboard" && target is FrameworkElement act && act.IsVisible
-                ? act.TranslatePoint(new System.Windows.Point(act.ActualWidth / 2, act.ActualHeight / 2), window)
+                ? act.TranslatePoint(new Point(act.ActualWidth / 2, act.ActualHeight / 2), window)
                 : Mouse.GetPosition(window);
             client.Click(info, (int)Math.Round(at.X), (int)Math.Round(at.Y), pointer);
         }
